@@ -9,6 +9,7 @@ namespace SNLogDotNet
     public static class SNLog
     {
         private static readonly object writeLock = new object();
+        private static readonly string fileName = Process.GetCurrentProcess().ProcessName + ".log";
 
         private static string LogFolder
         {
@@ -32,7 +33,7 @@ namespace SNLogDotNet
             }
             string line = string.Format("{0:yyyy/MM/dd HH:mm:ss.fff} {1}{2}",
                 DateTime.Now, string.Format(format, args), Environment.NewLine);
-            string path = Path.Combine(LogFolder, Process.GetCurrentProcess().ProcessName + ".log");
+            string path = Path.Combine(LogFolder, fileName);
             lock (writeLock)
             {
                 File.AppendAllText(path, line);

@@ -83,15 +83,12 @@ namespace UpdateLib
                             {
                                 continue;
                             }
-                            UpdateParam param = new UpdateParam();
-                            if (type == UpdateParam.PackageTypeName.Contents)
-                            {
-                                param = new ContentsUpdateParam
+                            UpdateParam param = type != UpdateParam.PackageTypeName.Contents ? new UpdateParam()
+                                : new ContentsUpdateParam
                                 {
                                     ContentsID = sub.GetValue("ContentsID") as string,
                                     IntegratedVersion = Convert.ToInt32(sub.GetValue("IntegratedVersion", 0)) != 0,
                                 };
-                            }
                             param.Name = name;
                             param.PackageType = type;
                             ReadValues(sub, param);
