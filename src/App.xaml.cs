@@ -272,6 +272,7 @@ namespace UpdateExec
                 {
                     path = System.IO.Path.Combine(path, "PostUpdate.exe");
                 }
+                reg.Close();
             }
             return path;
         }

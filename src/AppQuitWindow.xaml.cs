@@ -34,12 +34,12 @@ namespace UpdateExec
         }
 
         /// <summary>
-        /// While the search is still running, the first close request is turned into a cancel. The
+        /// While the search is still running, every close request is turned into a cancel. The
         /// window then closes from RunWorkerCompleted with DialogResult false.
         /// </summary>
         void AppQuitWindow_Closing( object sender, CancelEventArgs e )
         {
-            if( this.Status != SearchStatus.Finished && !this.canceling )
+            if( this.Status != SearchStatus.Finished )
             {
                 // キャンセル
                 e.Cancel = true;    // 一旦消す
@@ -110,6 +110,7 @@ namespace UpdateExec
                         catch( Exception )
                         {
                             // 終了しているプロセスの場合
+                            prc.Close();
                         }
                     }
 
@@ -132,6 +133,14 @@ namespace UpdateExec
                             catch( Exception )
                             {
                             }
+                        }
+                    }
+                    else
+                    {
+                        // 表示中と同じ場合は、今回取得したものを閉じる
+                        foreach( Process prc in newProcesses )
+                        {
+                            prc.Close();
                         }
                     }
                 }
@@ -243,7 +252,7 @@ namespace UpdateExec
             DirectoryInfo fi = new DirectoryInfo( p );
             foreach( string tp in targetPaths )
             {
-                DirectoryInfo tdi = new DirectoryInfo( tp.Trim( new char[] { '\\' } ) );
+                DirectoryInfo tdi = new DirectoryInfo( tp.TrimEnd( new char[] { '\\' } ) );
                 if( IsContainFile( tdi, p ) )
                 {
                     return true;

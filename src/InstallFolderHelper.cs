@@ -54,7 +54,7 @@ namespace UpdateExec
             }
             if (string.IsNullOrEmpty(path)) { return null; }
             // Pathにバックスラッシュで終わるパス名を渡すとエラー例外が発生する。
-            path = path.Trim(new char[] { '\\' });
+            path = path.TrimEnd(new char[] { '\\' });
             string prevDir = Path.GetDirectoryName(path);
             string newDir = Path.Combine(prevDir, "超字幕");
             return GetEmptyFolderPath(newDir);
@@ -127,7 +127,7 @@ namespace UpdateExec
             }
 
             // Pathにバックスラッシュで終わるパス名を渡すとエラー例外が発生する。
-            orgPath = orgPath.Trim(new char[] { '\\' });
+            orgPath = orgPath.TrimEnd(new char[] { '\\' });
 
             // Tries suffixes 1 to 999, e.g. "...\超字幕" becomes "...\超字幕1", then "...\超字幕2"; returns
             // null if all are in use.

@@ -74,7 +74,7 @@ namespace UpdateExec
             {
                 byte[] readBuffer = new byte[1024];
                 int offset = 0;
-                int suspendTime = 0;
+                int suspendTime = Environment.TickCount - 101;
                 long total = 0;
                 do
                 {
@@ -84,8 +84,8 @@ namespace UpdateExec
                     total += offset;
 
                     int now = Environment.TickCount;
-                    // suspendTime starts at 0, so the first chunk normally reports at once; the
-                    // subtraction stays correct when TickCount wraps.
+                    // suspendTime starts 101 ms back, so the first chunk reports at once; the
+                    // subtraction stays correct when TickCount wraps or is negative.
                     if (now - suspendTime > 100)
                     {
                         suspendTime = now;

@@ -335,9 +335,9 @@ namespace UpdateExec
                         {
                             if( !String.IsNullOrEmpty( installFolder ) )
                             {
-                                // Backslashes are trimmed from both ends, so "C:\App\" becomes
-                                // INSTALLDIR="C:\App".
-                                param = String.Format( "INSTALLDIR=\"{0}\"", installFolder.Trim(new char[]{'\\'}) );
+                                // Trailing backslashes are trimmed, so "C:\App\" becomes
+                                // INSTALLDIR="C:\App"; a drive root such as "C:\" stays as it is.
+                                param = String.Format( "INSTALLDIR=\"{0}\"", Path.GetPathRoot( installFolder ) == installFolder ? installFolder : installFolder.TrimEnd(new char[]{'\\'}) );
                             }
                         }
                     }
