@@ -85,7 +85,7 @@ namespace UpdateExec
         }
 
         // 全て同じドライブのパスか判定
-        public static bool AreSaveDrivePath(IEnumerable<string> paths)
+        public static bool AreSameDrivePath(IEnumerable<string> paths)
         {
             string curDrivePath = null;
             foreach (string path in paths)

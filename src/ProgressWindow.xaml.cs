@@ -53,7 +53,7 @@ namespace UpdateExec
                 UpdateProcessViewModel vm = (UpdateProcessViewModel)this.DataContext;
                 if (vm.Status == UpdateProcessViewModel.UpdateProcStatus.Finished)
                 {
-                    OnFinishied(vm);
+                    OnFinished(vm);
                 }
             }
         }
@@ -62,7 +62,7 @@ namespace UpdateExec
         /// Maps each result code to a message code and shows it, passing the error detail for
         /// failures. A result not listed shows no message, but the window still closes.
         /// </summary>
-        private void OnFinishied(UpdateProcessViewModel vm)
+        private void OnFinished(UpdateProcessViewModel vm)
         {
             switch(vm.Result)
             {

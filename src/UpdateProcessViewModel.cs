@@ -387,7 +387,7 @@ namespace UpdateExec
                             folders.Add( qur.Param.InstallFolder );
                         }
                     }
-                    bool isAllSystemDrive = InstallFolderHelper.AreSaveDrivePath( folders );
+                    bool isAllSystemDrive = InstallFolderHelper.AreSameDrivePath( folders );
                     SNLog.WriteLog("isAllSystemDrive : {0}", isAllSystemDrive);
 
                     if( !isAllSystemDrive && ( this.SelectInstallationFolderEvent != null ) )

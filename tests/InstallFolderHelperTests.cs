@@ -51,9 +51,9 @@ namespace UpdateExec.Tests
         [Fact]
         public void SameDrivePathComparesRoots()
         {
-            Assert.True(InstallFolderHelper.AreSaveDrivePath(new[] { "/opt/a", "/usr/b" }));
-            Assert.False(InstallFolderHelper.AreSaveDrivePath(new[] { "/opt/a", "relative/b" }));
-            Assert.True(InstallFolderHelper.AreSaveDrivePath(new string[0]));
+            Assert.True(InstallFolderHelper.AreSameDrivePath(new[] { "/opt/a", "/usr/b" }));
+            Assert.False(InstallFolderHelper.AreSameDrivePath(new[] { "/opt/a", "relative/b" }));
+            Assert.True(InstallFolderHelper.AreSameDrivePath(new string[0]));
         }
     }
 }
