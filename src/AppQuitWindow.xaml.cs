@@ -77,7 +77,6 @@ namespace UpdateExec
 
             while( !this.worker.CancellationPending )
             {
-                Action act = null;
                 List<Process> procList;
                 {
                     procList = new List<Process>();
@@ -118,10 +117,10 @@ namespace UpdateExec
                     // 変更点
                     if( !IsSameProcesses( this.TargetProcesses, newProcesses ) )
                     {
-                        this.Dispatcher.BeginInvoke( act = () =>
+                        this.Dispatcher.BeginInvoke( new Action( () =>
                         {
                             this.TargetProcesses = newProcesses;
-                        } );
+                        } ) );
 
                         // 変更した場合は、一回止める
                         foreach( Process prc in newProcesses )
@@ -249,7 +248,6 @@ namespace UpdateExec
         /// </summary>
         bool IsTargetFile( string p )
         {
-            DirectoryInfo fi = new DirectoryInfo( p );
             foreach( string tp in targetPaths )
             {
                 DirectoryInfo tdi = new DirectoryInfo( tp.TrimEnd( new char[] { '\\' } ) );

@@ -65,7 +65,7 @@ namespace UpdateExec
 
             // ダウンロード元のファイルサイズ取得
             HttpService.HttpAccess http = new HttpService.HttpAccess(owner);
-            var response = http.HttpGetRequest(url, (System.Collections.Specialized.NameValueCollection)null, "", (System.Collections.Specialized.NameValueCollection)null, true);
+            var response = http.HttpGetRequest(url, null, "", null, true);
             var contentLength = response.ContentLength;
 
             // ダウンロード
