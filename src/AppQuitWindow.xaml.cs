@@ -264,18 +264,18 @@ namespace UpdateExec
         /// is shorter than dir. Comparison is case-insensitive and ignores backslashes at either
         /// end. For example, dir C:\App matches C:\App\bin\a.exe.
         /// </summary>
-        static bool IsContainFile( DirectoryInfo dir, string fi )
+        static bool IsContainFile( DirectoryInfo dir, string filePath )
         {
             string dp = dir.FullName.ToUpper().Trim( new char[] { '\\' } );
-            if( dp == fi.ToUpper().Trim( new char[] { '\\' } ) )
+            if( dp == filePath.ToUpper().Trim( new char[] { '\\' } ) )
             {
                 return true;
             }
             // ちょっと雑解析だけど・・・
-            string p = System.IO.Path.GetDirectoryName( fi );
-            int pary = p.Trim( new char[] { '\\' } ).Length;
-            int dary = dir.FullName.Trim( new char[] { '\\' } ).Length;
-            if( pary < dary )
+            string p = System.IO.Path.GetDirectoryName( filePath );
+            int parentLength = p.Trim( new char[] { '\\' } ).Length;
+            int dirLength = dir.FullName.Trim( new char[] { '\\' } ).Length;
+            if( parentLength < dirLength )
             {
                 return false;
             }

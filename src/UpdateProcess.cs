@@ -73,15 +73,15 @@ namespace UpdateExec
             using (var response_stream = response.GetResponseStream())
             {
                 byte[] readBuffer = new byte[1024];
-                int offset = 0;
+                int readLength = 0;
                 int suspendTime = Environment.TickCount - 101;
                 long total = 0;
                 do
                 {
-                    offset = response_stream.Read(readBuffer, 0, readBuffer.Length);
-                    stream.Write(readBuffer, 0, offset);
+                    readLength = response_stream.Read(readBuffer, 0, readBuffer.Length);
+                    stream.Write(readBuffer, 0, readLength);
 
-                    total += offset;
+                    total += readLength;
 
                     int now = Environment.TickCount;
                     // suspendTime starts 101 ms back, so the first chunk reports at once; the
@@ -100,7 +100,7 @@ namespace UpdateExec
                         }
                     }
                 }
-                while (offset != 0);
+                while (readLength != 0);
             }
 
             downloadedPath = path;
